@@ -156,9 +156,9 @@ namespace HL7Batcher
                 List<string> strListAll = new List<string>();
                 foreach (string item in content)
                 {
-                    if (!((item.IndexOf("FHS") >= 0) &&
-                         (item.IndexOf("BHS") >= 0) &&
-                         (item.IndexOf("FTS") >= 0) &&
+                    if (!((item.IndexOf("FHS") >= 0) ||
+                         (item.IndexOf("BHS") >= 0) ||
+                         (item.IndexOf("FTS") >= 0) ||
                          (item.IndexOf("BTS") >= 0)))
                     {
                         strListAll.Add(item.ToString());
@@ -222,10 +222,9 @@ namespace HL7Batcher
                 {
                     fileCount += 1;
 
-                    // Rebuilds the path from the source folder and the bare file name after the
-                    // last backslash, so it names the same file that is later moved to the
-                    // archive.
-                    sourceFile = Path.Combine(sourceFolder, item.Substring(item.LastIndexOf("\\") + 1));
+                    // Rebuilds the path from the source folder and the bare file name, so it
+                    // names the same file that is later moved to the archive.
+                    sourceFile = Path.Combine(sourceFolder, Path.GetFileName(item));
                     content = File.ReadAllLines(sourceFile);
 
                     string entireFile = File.ReadAllText(item);
@@ -237,11 +236,10 @@ namespace HL7Batcher
                     List<string> strListAll = new List<string>();
                     foreach (string line in content)
                     {
-                        // A line is dropped only when it holds all four of these tags at once. Any
-                        // other line is kept.
-                        if ((line.IndexOf("FHS") >= 0) &&
-                             (line.IndexOf("BHS") >= 0) &&
-                             (line.IndexOf("FTS") >= 0) &&
+                        // A line is dropped when it holds any of these tags. Any other line is kept.
+                        if ((line.IndexOf("FHS") >= 0) ||
+                             (line.IndexOf("BHS") >= 0) ||
+                             (line.IndexOf("FTS") >= 0) ||
                              (line.IndexOf("BTS") >= 0))
                         {
                             continue;

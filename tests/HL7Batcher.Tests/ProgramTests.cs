@@ -10,9 +10,11 @@ namespace HL7Batcher.Tests
     public class ProgramTests : IDisposable
     {
         readonly string root = Directory.CreateTempSubdirectory("hl7batcher").FullName;
+        readonly string startFolder = Directory.GetCurrentDirectory();
 
         public void Dispose()
         {
+            Directory.SetCurrentDirectory(startFolder);
             Directory.Delete(root, true);
         }
 
@@ -44,14 +46,20 @@ namespace HL7Batcher.Tests
         {
             var (inDir, batch, arch) = Folders("run");
             string north1 = Msh("north lab^12^X", "1"), south = Msh("south lab&9", "2"), north2 = Msh("North Lab", "3");
-            File.WriteAllText(Path.Combine(inDir, "a.hl7"), north1 + south);
-            File.WriteAllText(Path.Combine(inDir, "b.hl7"), north2);
-            // The program reads the files in the order the folder lists them.
-            string[] northInOrder = Directory.GetFiles(inDir)[0].EndsWith("a.hl7") ? new[] { north1, north2 } : new[] { north2, north1 };
+            File.WriteAllText(Path.Combine(inDir, "a.hl7"), "");
+            File.WriteAllText(Path.Combine(inDir, "b.hl7"), "");
+            // The program reads the files in the order the folder lists them. The old batch is read second,
+            // so a header line that reached South's .tmp file would raise its count through "MSH".
+            string[] listed = Directory.GetFiles(inDir);
+            File.WriteAllText(listed[0], north1 + south);
+            File.WriteAllText(listed[1], "FHS|^~\\&|OLDAPP|North Lab\nBHS|^~\\&|OLDAPP|North Lab||||||1 MSH\n" + north2 + "BTS|1\nFTS|1\n");
+            // A .tmp file left over from an earlier run is appended to; the old trailer in it is dropped too.
+            File.WriteAllText(Path.Combine(batch, "North Lab.tmp"), "BTS|1\nFTS|1\n");
 
-            Run(inDir, batch, arch);
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(inDir));
+            Run("in", "batch", "arch");
 
-            AssertBatch(Path.Combine(batch, "Batch_North Lab.hl7"), northInOrder, "BTS|00002");
+            AssertBatch(Path.Combine(batch, "Batch_North Lab.hl7"), new[] { north1, north2 }, "BTS|00002");
             AssertBatch(Path.Combine(batch, "Batch_South Lab.hl7"), new[] { south }, "BTS|00001");
             Assert.Empty(Directory.GetFiles(batch, "*.tmp"));
             Assert.Empty(Directory.GetFiles(inDir));
