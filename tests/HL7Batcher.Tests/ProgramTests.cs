@@ -80,15 +80,16 @@ namespace HL7Batcher.Tests
         public void TakenNamesGetTheNextFreeNumber()
         {
             var (inDir, batch, arch) = Folders("clash");
-            File.WriteAllText(Path.Combine(inDir, "a.hl7"), Msh("Lab", "1"));
+            string message = Msh("Lab", "1");
+            File.WriteAllText(Path.Combine(inDir, "a.hl7"), message);
             foreach (string name in new[] { "a.hl7", "a (1).hl7", "a (2).hl7", "a (3).hl7" })
                 File.WriteAllText(Path.Combine(arch, name), "old " + name);
             File.WriteAllText(Path.Combine(batch, "Batch_Lab.hl7"), "old batch");
 
             Run(inDir, batch, arch);
 
-            Assert.Equal(Msh("Lab", "1"), File.ReadAllText(Path.Combine(arch, "a (4).hl7")));
-            Assert.Contains(Msh("Lab", "1").Split('\n')[0], File.ReadAllText(Path.Combine(batch, "Batch_Lab (1).hl7")));
+            Assert.Equal(message, File.ReadAllText(Path.Combine(arch, "a (4).hl7")));
+            Assert.Contains(message.Split('\n')[0], File.ReadAllText(Path.Combine(batch, "Batch_Lab (1).hl7")));
             Assert.Equal("old a (3).hl7", File.ReadAllText(Path.Combine(arch, "a (3).hl7")));
             Assert.Equal("old batch", File.ReadAllText(Path.Combine(batch, "Batch_Lab.hl7")));
         }
