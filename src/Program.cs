@@ -135,8 +135,7 @@ namespace HL7Batcher
 
         /// <summary>
         /// Returns the lab's segments with blank lines removed and one blank line before each MSH.
-        /// msgCount counts every line that contains "MSH" anywhere, and that count feeds the BTS
-        /// trailer.
+        /// msgCount counts every line that starts with "MSH", and that count feeds the BTS trailer.
         /// </summary>
         static string GetFileContent(string fileName, ref int msgCount)
         {
@@ -156,14 +155,14 @@ namespace HL7Batcher
                 List<string> strListAll = new List<string>();
                 foreach (string item in content)
                 {
-                    if (!((item.IndexOf("FHS") >= 0) ||
-                         (item.IndexOf("BHS") >= 0) ||
-                         (item.IndexOf("FTS") >= 0) ||
-                         (item.IndexOf("BTS") >= 0)))
+                    if (!((item.IndexOf("FHS") == 0) ||
+                         (item.IndexOf("BHS") == 0) ||
+                         (item.IndexOf("FTS") == 0) ||
+                         (item.IndexOf("BTS") == 0)))
                     {
                         strListAll.Add(item.ToString());
                     }
-                    if (item.IndexOf("MSH") >= 0)
+                    if (item.IndexOf("MSH") == 0)
                     {
                         msgCount += 1;
                     }
@@ -174,7 +173,7 @@ namespace HL7Batcher
 
                 for (int i = 0; i < strListAll.Count; i++)
                 {
-                    if (strListAll[i].ToString().IndexOf("MSH") >= 0)
+                    if (strListAll[i].ToString().IndexOf("MSH") == 0)
                     {
                         outputText.AppendLine(""); //one empty line between messages
                         outputText.AppendLine(strListAll[i].ToString());
@@ -236,11 +235,11 @@ namespace HL7Batcher
                     List<string> strListAll = new List<string>();
                     foreach (string line in content)
                     {
-                        // A line is dropped when it holds any of these tags. Any other line is kept.
-                        if ((line.IndexOf("FHS") >= 0) ||
-                             (line.IndexOf("BHS") >= 0) ||
-                             (line.IndexOf("FTS") >= 0) ||
-                             (line.IndexOf("BTS") >= 0))
+                        // A line is dropped when it starts with any of these tags. Any other line is kept.
+                        if ((line.IndexOf("FHS") == 0) ||
+                             (line.IndexOf("BHS") == 0) ||
+                             (line.IndexOf("FTS") == 0) ||
+                             (line.IndexOf("BTS") == 0))
                         {
                             continue;
                         }
@@ -305,7 +304,7 @@ namespace HL7Batcher
                         // append file
                         if (tempFileName.Trim() != "")
                         {
-                            if (strListAll[j].ToString().IndexOf("MSH") >= 0)
+                            if (strListAll[j].ToString().IndexOf("MSH") == 0)
                             {
                                 // Two new lines before each MSH keep the messages in the .tmp file
                                 // apart. Lines before any named MSH are not written at all.
@@ -448,9 +447,14 @@ namespace HL7Batcher
                         if (pipeField[6].ToString().Length > 0)
                         {
                             // When MSH-7 is present, it is followed by the current date in long
-                            // format. When MSH-7 is empty, both are left out.
+                            // format. When MSH-7 is empty, both fields are left empty.
                             headerMSH.Append(pipeField[6].ToString() + "|" + DateTime.Now.ToLongDateString());
                             headerBHS.Append(pipeField[6].ToString() + "|" + DateTime.Now.ToLongDateString());
+                        }
+                        else
+                        {
+                            headerMSH.Append("|");
+                            headerBHS.Append("|");
                         }
 
                         headerMSH.Append("|");
@@ -531,6 +535,9 @@ namespace HL7Batcher
                 // Short-cut if already available
                 if (!File.Exists(path))
                     return path;
+
+                // Braces in the path are doubled so that string.Format keeps them as they are.
+                path = path.Replace("{", "{{").Replace("}", "}}");
 
                 // If path has extension then insert the number pattern just before the extension and return next filename
                 if (Path.HasExtension(path))

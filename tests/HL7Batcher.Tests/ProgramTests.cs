@@ -45,14 +45,15 @@ namespace HL7Batcher.Tests
         public void BatchesMessagesByLabAndArchivesSources()
         {
             var (inDir, batch, arch) = Folders("run");
-            string north1 = Msh("north lab^12^X", "1"), south = Msh("south lab&9", "2"), north2 = Msh("North Lab", "3");
+            string north1 = Msh("north lab^12^X", "1"), north2 = Msh("North Lab", "3");
+            // A facility name may hold the letters of a header tag, and MSH-7 may be empty.
+            string south = Msh("BHS south lab&9", "2").Replace("|20260102|", "||");
             File.WriteAllText(Path.Combine(inDir, "a.hl7"), "");
             File.WriteAllText(Path.Combine(inDir, "b.hl7"), "");
-            // The program reads the files in the order the folder lists them. The old batch is read second,
-            // so a header line that reached South's .tmp file would raise its count through "MSH".
+            // The program reads the files in the order the folder lists them, and the old batch is read second.
             string[] listed = Directory.GetFiles(inDir);
             File.WriteAllText(listed[0], north1 + south);
-            File.WriteAllText(listed[1], "FHS|^~\\&|OLDAPP|North Lab\nBHS|^~\\&|OLDAPP|North Lab||||||1 MSH\n" + north2 + "BTS|1\nFTS|1\n");
+            File.WriteAllText(listed[1], "FHS|^~\\&|OLDAPP|North Lab\nBHS|^~\\&|OLDAPP|North Lab\n" + north2 + "BTS|1\nFTS|1\n");
             // A .tmp file left over from an earlier run is appended to; the old trailer in it is dropped too.
             File.WriteAllText(Path.Combine(batch, "North Lab.tmp"), "BTS|1\nFTS|1\n");
 
@@ -60,19 +61,21 @@ namespace HL7Batcher.Tests
             Run("in", "batch", "arch");
 
             AssertBatch(Path.Combine(batch, "Batch_North Lab.hl7"), new[] { north1, north2 }, "BTS|00002");
-            AssertBatch(Path.Combine(batch, "Batch_South Lab.hl7"), new[] { south }, "BTS|00001");
+            AssertBatch(Path.Combine(batch, "Batch_BHS South Lab.hl7"), new[] { south }, "BTS|00001");
             Assert.Empty(Directory.GetFiles(batch, "*.tmp"));
             Assert.Empty(Directory.GetFiles(inDir));
             Assert.Equal(new[] { "a.hl7", "b.hl7" }, Directory.GetFiles(arch).Select(Path.GetFileName).OrderBy(n => n));
         }
 
-        // FHS and BHS carry MSH-2 to MSH-7 of the first message; the messages follow, then BTS and FTS.
+        // FHS and BHS carry MSH-2 to MSH-7 of the first message, each in 13 fields with or without MSH-7;
+        // the messages follow, then BTS and FTS.
         static void AssertBatch(string path, string[] messages, string bts)
         {
             string[] lines = File.ReadAllLines(path).Where(l => l != "").ToArray();
             string header = string.Join("|", messages[0].Split('|')[1..7]) + "|";
             Assert.StartsWith("FHS|" + header, lines[0]);
             Assert.StartsWith("BHS|" + header, lines[1]);
+            Assert.All(lines[..2], line => Assert.Equal(13, line.Split('|').Length));
             Assert.Equal(string.Concat(messages).Split('\n', StringSplitOptions.RemoveEmptyEntries).Append(bts).Append("FTS|1"), lines.Skip(2));
         }
 
