@@ -344,7 +344,7 @@ namespace HL7Batcher
         static string GetHeaderSection(string fileName)
         {
 
-            StringBuilder headerMSH = new StringBuilder();
+            StringBuilder headerFHS = new StringBuilder();
             StringBuilder headerBHS = new StringBuilder();
 
             try
@@ -378,13 +378,13 @@ namespace HL7Batcher
 
                         // FHS and BHS copy MSH fields 1 to 6 in the same positions, so both
                         // headers keep the lab's encoding characters, applications and facilities.
-                        headerMSH.Append("FHS|");
+                        headerFHS.Append("FHS|");
                         headerBHS.Append("BHS|");
 
                         // encoding charactors
                         if (pipeField[1].ToString().Length > 0)
                         {
-                            headerMSH.Append(pipeField[1].ToString() + "|");
+                            headerFHS.Append(pipeField[1].ToString() + "|");
                             headerBHS.Append(pipeField[1].ToString() + "|");
                         }
                         else
@@ -398,19 +398,19 @@ namespace HL7Batcher
                         // send application
                         if (pipeField[2].ToString().Length > 0)
                         {
-                            headerMSH.Append(pipeField[2].ToString() + "|");
+                            headerFHS.Append(pipeField[2].ToString() + "|");
                             headerBHS.Append(pipeField[2].ToString() + "|");
                         }
                         else
                         {
-                            headerMSH.Append("|");
+                            headerFHS.Append("|");
                             headerBHS.Append("|");
                         }
 
                         // sending facility
                         if (pipeField[3].ToString().Length > 0)
                         {
-                            headerMSH.Append(pipeField[3].ToString() + "|");
+                            headerFHS.Append(pipeField[3].ToString() + "|");
                             headerBHS.Append(pipeField[3].ToString() + "|");
                         }
                         else
@@ -422,24 +422,24 @@ namespace HL7Batcher
                         // receiving application
                         if (pipeField[4].ToString().Length > 0)
                         {
-                            headerMSH.Append(pipeField[4].ToString() + "|");
+                            headerFHS.Append(pipeField[4].ToString() + "|");
                             headerBHS.Append(pipeField[4].ToString() + "|");
                         }
                         else
                         {
-                            headerMSH.Append("|");
+                            headerFHS.Append("|");
                             headerBHS.Append("|");
                         }
 
                         // receiving facility
                         if (pipeField[5].ToString().Length > 0)
                         {
-                            headerMSH.Append(pipeField[5].ToString() + "|");
+                            headerFHS.Append(pipeField[5].ToString() + "|");
                             headerBHS.Append(pipeField[5].ToString() + "|");
                         }
                         else
                         {
-                            headerMSH.Append("|");
+                            headerFHS.Append("|");
                             headerBHS.Append("|");
                         }
 
@@ -448,22 +448,22 @@ namespace HL7Batcher
                         {
                             // When MSH-7 is present, it is followed by the current date in long
                             // format. When MSH-7 is empty, both fields are left empty.
-                            headerMSH.Append(pipeField[6].ToString() + "|" + DateTime.Now.ToLongDateString());
+                            headerFHS.Append(pipeField[6].ToString() + "|" + DateTime.Now.ToLongDateString());
                             headerBHS.Append(pipeField[6].ToString() + "|" + DateTime.Now.ToLongDateString());
                         }
                         else
                         {
-                            headerMSH.Append("|");
+                            headerFHS.Append("|");
                             headerBHS.Append("|");
                         }
 
-                        headerMSH.Append("|");
+                        headerFHS.Append("|");
                         headerBHS.Append("|");
 
-                        headerMSH.Append("|ORU^R01^ORU_R01");
-                        headerMSH.Append("|Combined HL7 messages using DALRIVIK developed Batch Combiner");
-                        headerMSH.Append("|" + System.Guid.NewGuid().ToString()); // message control id
-                        headerMSH.Append("|");
+                        headerFHS.Append("|ORU^R01^ORU_R01");
+                        headerFHS.Append("|Combined HL7 messages using DALRIVIK developed Batch Combiner");
+                        headerFHS.Append("|" + System.Guid.NewGuid().ToString()); // message control id
+                        headerFHS.Append("|");
 
                         break;
                     }
@@ -475,7 +475,7 @@ namespace HL7Batcher
                 headerBHS.Append("|");
                 headerBHS.Append("|");
 
-                return headerMSH.ToString() + Environment.NewLine + headerBHS.ToString();
+                return headerFHS.ToString() + Environment.NewLine + headerBHS.ToString();
             }
             catch (Exception ex)
             {
@@ -486,17 +486,17 @@ namespace HL7Batcher
 
         static string GetFooterSection(string fileName, int msgCount)
         {
-            string retValue = "";
-            string tmp1 = "";
+            string footerBTS = "";
+            string footerFTS = "";
 
             try
             {
                 // The count is padded to at least five digits: 42 becomes "BTS|00042". PadLeft
                 // never truncates, so 123456 stays six digits. FTS always reports one batch.
-                retValue = "BTS|" + msgCount.ToString().PadLeft(5, '0');
-                tmp1 = "FTS|1";
+                footerBTS = "BTS|" + msgCount.ToString().PadLeft(5, '0');
+                footerFTS = "FTS|1";
 
-                return retValue + Environment.NewLine + tmp1;
+                return footerBTS + Environment.NewLine + footerFTS;
             }
             catch (Exception ex)
             {
