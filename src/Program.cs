@@ -93,15 +93,11 @@ namespace HL7Batcher
             try
             {
 
-                string[] messageFilenames = Directory.GetFiles(batch_folder, "*.*",
-                                             SearchOption.TopDirectoryOnly);
-
                 StringBuilder outputText;
 
                 foreach (DataRow dr in labNames.Rows)
                 {
                     outputText = new StringBuilder();
-                    string labName = dr["LabName"].ToString();
                     string fileName = dr["FileName"].ToString();
                     if (File.Exists(fileName))
                     {
@@ -146,8 +142,6 @@ namespace HL7Batcher
             try
             {
                 content = File.ReadAllLines(fileName);
-
-                string entireFile = File.ReadAllText(fileName);
 
                 Console.WriteLine("Reading from " + fileName);
 
@@ -225,8 +219,6 @@ namespace HL7Batcher
                     // names the same file that is later moved to the archive.
                     sourceFile = Path.Combine(sourceFolder, Path.GetFileName(item));
                     content = File.ReadAllLines(sourceFile);
-
-                    string entireFile = File.ReadAllText(item);
 
                     Console.WriteLine("Reading from " + item);
 
@@ -349,9 +341,6 @@ namespace HL7Batcher
 
             try
             {
-
-                // read the entire file to txtContent
-                string txtContent = File.ReadAllText(fileName);
 
                 List<String> listLines = new List<String>();
 
